@@ -120,7 +120,7 @@ internal sealed partial class GoInstaller
             _ => throw new InvalidOperationException($"Go has no installer for {RuntimeInformation.OSArchitecture} Windows.")
         };
 
-        using JsonDocument document = JsonDocument.Parse(await Http.GetStringAsync("https://go.dev/dl/?mode=json", token));
+        using JsonDocument document = JsonDocument.Parse(await Http.GetStringAsync(DownloadPage + "?mode=json", token));
         // Returns the first match in the order go.dev lists, so "newest" depends on that order.
         foreach (JsonElement release in document.RootElement.EnumerateArray())
         {
