@@ -20,9 +20,8 @@ internal sealed partial class GoInstaller
         try
         {
             var (version, file, sha256) = await LatestReleaseAsync(token);
-            Update(by: version);
-
-            Update("Downloading Go " + version);
+            // The snapshot shows the version from here on.
+            Update("Downloading Go " + version, by: version);
             folder = CreatePrivateFolder();
             string installer = Path.Combine(folder, file);
             await DownloadAsync(DownloadPage + file, installer, token);
@@ -43,7 +42,10 @@ internal sealed partial class GoInstaller
             string log = Path.Combine(folder, "install.log");
             int code = await RunAsync(Path.Combine(Environment.SystemDirectory, "msiexec.exe"),
                 $"/i \"{installer}\" /qn /norestart /l*v \"{log}\"", token: token);
-            lock (_lock) _exitCode = code;
+            lock (_lock)
+            {
+                _exitCode = code;
+            }
             if (code != 0)
             {
                 Fail($"msiexec ended with code {code}.", LogTail(log));

@@ -38,7 +38,7 @@ while (true)
                 string version = match.Groups[1].Value;
                 json.WriteStartObject();
                 json.WriteString("version", "go" + version);
-                json.WriteBoolean("stable", !version.Contains("rc") && !version.Contains("beta"));
+                json.WriteBoolean("stable", !match.Groups[3].Success);
                 json.WriteStartArray("files");
                 json.WriteStartObject();
                 json.WriteString("filename", match.Value);
