@@ -21,7 +21,7 @@ internal sealed partial class GoInstaller
         {
             var (version, file, sha256) = await LatestReleaseAsync(token);
             // The snapshot shows the version from here on.
-            Update("Downloading Go " + version, by: version);
+            Update("Downloading Go " + version, version);
             folder = CreatePrivateFolder();
             string installer = Path.Combine(folder, file);
             await DownloadAsync(DownloadPage + file, installer, token);

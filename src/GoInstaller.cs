@@ -277,12 +277,12 @@ internal sealed partial class GoInstaller
     /// A null argument leaves its field unchanged, so a caller can set just the phase or just the
     /// version.
     /// </summary>
-    private void Update(string? phase = null, string? by = null)
+    private void Update(string? phase = null, string? version = null)
     {
         lock (_lock)
         {
             _phase = phase ?? _phase;
-            _version = by ?? _version;
+            _version = version ?? _version;
         }
     }
 
